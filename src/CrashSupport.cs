@@ -18,8 +18,10 @@ using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
+using SupportAsset = ZentaLix.PatchFile;
 namespace ZentaLix
 {
+ internal sealed class CrashSupportRequest{public string[] client_ids{get;set;}public string[] hang_client_ids{get;set;}public string expires_at{get;set;}public string endpoint{get;set;}}
  public sealed class CrashSupport{
  static readonly JavaScriptSerializer Json=new JavaScriptSerializer{MaxJsonLength=32768};
  /// <summary>
@@ -96,7 +98,7 @@ namespace ZentaLix
   b.AppendLine(CheckMapAssets(cfg.ClientRoot));
   // Each file reports "size:hash" or MISSING. An error on one file records its exception type and
   // does not stop the others.
-  foreach(string rel in new[]{"OpenAL32.dll","wrap_oal.dll","Kilos.dll","Hero.exe","data\\HeroNetwork.dll","data\\tb_ZoneTable.tbl","data\\tb_NPCTable.tbl","data\\tb_NPCPositionTable.tbl","data\\tb_DropItem.tbl","data\\tb_StringTable.tbl","data\\tb_ItemTable_Normal.tbl","data\\tb_ItemTable_appearance.tbl","world\\GameMap\\sroj_jangan_continuous.gmt","world\\GameMap\\sroj_jangan_continuous.opd","character\\Chr\\sro1933.n3chr","character\\Chr\\sro1933.n3cskins"}){try{string f=Path.Combine(cfg.ClientRoot,rel);b.AppendLine("ASSET "+rel+" "+(File.Exists(f)?new FileInfo(f).Length+":"+Services.Hash(f):"MISSING"));}catch(Exception e){b.AppendLine("ASSET "+rel+" "+e.GetType().Name);}}
+  foreach(string rel in new[]{"OpenAL32.dll","wrap_oal.dll","Kilos.dll","Hero.exe","data\\HeroNetwork.dll","data\\tb_ZoneTable.tbl","data\\tb_NPCTable.tbl","data\\tb_NPCPositionTable.tbl","data\\tb_DropItem.tbl","data\\tb_StringTable.tbl","data\\tb_ItemTable_Normal.tbl","data\\tb_ItemTable_appearance.tbl","world\\GameMap\\sroj_jangan_continuous.gmt","world\\GameMap\\sroj_jangan_continuous.opd","character\\Chr\\sro1933.n3chr","character\\Chr\\sro1933.n3cskins"}){try{string f=Path.Combine(cfg.ClientRoot,rel.Replace('\\',Path.DirectorySeparatorChar));b.AppendLine("ASSET "+rel+" "+(File.Exists(f)?new FileInfo(f).Length+":"+Services.Hash(f):"MISSING"));}catch(Exception e){b.AppendLine("ASSET "+rel+" "+e.GetType().Name);}}
   // If the settings file cannot be read, the GRAPHIC line is left out entirely.
   try{IniFile ini=new IniFile(cfg.TdhPath);b.AppendLine("GRAPHIC "+string.Join(" ",new[]{"SCREEN_WIDTH","SCREEN_HEIGHT","WINDOW","EFFECT","TEXTURE","CHARSHADOW","MOTIONBLUR","BLOOM","SIGHT"}.Select(key=>key+"="+ini.Get("GRAPHIC",key,"unset"))));}catch{}
   // NUL characters become spaces so the text serializes cleanly.

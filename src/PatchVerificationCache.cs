@@ -10,7 +10,8 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 
 namespace ZentaLix {
-    public sealed class PatchVerificationCache {
+    public sealed class ProtectedPatchVerificationCache {
+        public sealed class Entry { public string Root; public string Target; public string Sha256; public long Length; public long Modified; public long Created; }
         private readonly string path;
         private readonly string clientRoot;
         /// <summary>
@@ -18,7 +19,7 @@ namespace ZentaLix {
         /// resolves.
         /// </summary>
         private readonly Dictionary<string, Entry> entries = new Dictionary<string, Entry>(System.StringComparer.OrdinalIgnoreCase);
-        public PatchVerificationCache(LauncherConfig config) {
+        public ProtectedPatchVerificationCache(LauncherConfig config) {
             clientRoot = config.ClientRoot;
             path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "ZentaLix", "verify-cache.json");
             if (!System.IO.File.Exists(path)) return;

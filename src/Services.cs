@@ -138,10 +138,10 @@ public sealed class Services : IDisposable {
     /// </summary>
     public static string SafeTarget(string root, string relative) {
         if (string.IsNullOrWhiteSpace(relative) || relative.IndexOf(':') >= 0 || Path.IsPathRooted(relative) || relative.Split(new[] { '/', '\\' }).Any(p => p == ".." || p == "." || p == "")) throw new InvalidDataException("Geçersiz dosya yolu: " + relative);
-        // Adding a trailing backslash to the root means "C:\Game2\x" does not pass the prefix test
-        // for root "C:\Game". Forward slashes are converted so "world/a.dat" resolves to
-        // "C:\Game\world\a.dat".
-        string fullRoot = Path.GetFullPath(root).TrimEnd('\\') + "\\"; string full = Path.GetFullPath(Path.Combine(fullRoot, relative.Replace('/', '\\')));
+        // Adding a trailing separator to the root means "C:\Game2\x" does not pass the prefix test
+        // for root "C:\Game". Both slashes are converted to the platform's separator so
+        // "world/a.dat" resolves to "C:\Game\world\a.dat" on Windows and "/game/world/a.dat" on Linux.
+        string fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; string full = Path.GetFullPath(Path.Combine(fullRoot, relative.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar)));
         if (!full.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Dosya yolu client dışına çıkıyor.");
         return full;
     }
@@ -265,7 +265,7 @@ public sealed class Services : IDisposable {
             // Installation is deferred until every changed file has been downloaded and verified.
             done += file.size; plan.Add(new UpdateEntry { Source = stage, Target = Target(file) });
         }
-        string ownExe = Process.GetCurrentProcess().MainModule.FileName;
+        string ownExe = System.Reflection.Assembly.GetEntryAssembly().Location;
         // When the running executable is itself a target, it cannot be overwritten while in use,
         // so installation is handed off.
         bool updaterChanged = plan.Any(f => string.Equals(f.Target, ownExe, StringComparison.OrdinalIgnoreCase));
@@ -293,16 +293,24 @@ public sealed class Services : IDisposable {
         return new PatchResult { Changed = changes.Count, Version = manifest.version };
     }
     /// <summary>
-    /// Processes are matched by executable name first, then by full module path. A process whose
-    /// module cannot be read counts as running, so patching does not proceed. Each process object
-    /// is disposed.
+    /// True while any process of GameProcesses runs. Each process object is disposed.
     /// </summary>
     public bool GameRunning() {
-        string expected = Path.GetFullPath(Path.Combine(cfg.ClientRoot, cfg.Get("GAME_EXE", "Hero.exe")));
+        Process[] running = GameProcesses(); foreach (Process process in running) process.Dispose();
+        return running.Length > 0;
+    }
+    /// <summary>
+    /// Processes are matched by executable name first, then by full module path. A process whose
+    /// module cannot be read counts as the game, so patching does not proceed. Processes that do
+    /// not match are disposed; the caller disposes the returned ones.
+    /// </summary>
+    public Process[] GameProcesses() {
+        string expected = Path.GetFullPath(Path.Combine(cfg.ClientRoot, cfg.Get("GAME_EXE", "Hero.exe"))); var matched = new List<Process>();
         foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(expected))) {
-            using (process) { try { if (string.Equals(process.MainModule.FileName, expected, StringComparison.OrdinalIgnoreCase)) return true; } catch { return true; } }
+            bool game; try { game = string.Equals(process.MainModule.FileName, expected, StringComparison.OrdinalIgnoreCase); } catch { game = true; }
+            if (game) matched.Add(process); else process.Dispose();
         }
-        return false;
+        return matched.ToArray();
     }
     /// <summary>
     /// Parses a small binary file: two tables, each a uint32 count of at most 256 followed by that
@@ -440,23 +448,24 @@ public sealed class Services : IDisposable {
         }
     }
     /// <summary>
-    /// The running executable is copied next to the plan, overwriting any earlier copy. The copy
+    /// The running launcher executable (the entry assembly, not the Mono runtime) is copied next to the plan, overwriting any earlier copy. The copy
     /// does the work, so the original executable is free to be replaced.
     /// </summary>
     public static void StartUpdater(string plan) {
         string updater = Path.Combine(Path.GetDirectoryName(plan), "ZentaLix.Updater.exe");
-        File.Copy(Process.GetCurrentProcess().MainModule.FileName, updater, true);
+        File.Copy(System.Reflection.Assembly.GetEntryAssembly().Location, updater, true);
         Process.Start(new ProcessStartInfo(updater, "--apply-update \"" + plan + "\"") { UseShellExecute = false, CreateNoWindow = true });
     }
     /// <summary>
-    /// Waits up to 30 s for the launcher to exit. ArgumentException means it is already gone and is
-    /// ignored, but a timeout throws. A locked file is retried 31 times with 30 pauses of 200 ms
+    /// Waits up to 30 s for the launcher to exit, polling HasExited because WaitForExit does not
+    /// work on a process that is not a child under Mono. ArgumentException means it is already
+    /// gone and is ignored, but a timeout throws. A locked file is retried 31 times with 30 pauses of 200 ms
     /// (about 6 s) before the IOException escapes. Finally the launcher is restarted with BaseDir
     /// as the working directory.
     /// </summary>
     public static void ApplyUpdate(string planFile) {
         UpdatePlan plan = new JavaScriptSerializer().Deserialize<UpdatePlan>(File.ReadAllText(planFile));
-        try { using (Process parent = Process.GetProcessById(plan.Parent)) if (!parent.WaitForExit(30000)) throw new IOException("Launcher kapanmadı."); } catch (ArgumentException) { }
+        try { using (Process parent = Process.GetProcessById(plan.Parent)) { for (int i = 0; !parent.HasExited; i++) { if (i >= 150) throw new IOException("Launcher kapanmadı."); Thread.Sleep(200); } } } catch (ArgumentException) { }
         foreach (UpdateEntry file in plan.Files) {
             Directory.CreateDirectory(Path.GetDirectoryName(file.Target));
             for (int i = 0; ; i++) {
