@@ -53,7 +53,7 @@ public sealed class StubServer : IDisposable {
             else if (route == "GET /launcher/file") SendFile(response, context.Request.QueryString["path"]);
             else if (route == "POST /launcher/register") Register(response, Body(context.Request));
             else if (route == "POST /launcher/diagnostics") {
-                File.WriteAllText(Path.Combine(reports, "report-" + Interlocked.Increment(ref reportCount).ToString("D4") + ".json"), Body(context.Request), Encoding.UTF8);
+                File.WriteAllText(Path.Combine(reports, "report-" + Interlocked.Increment(ref reportCount).ToString("D4") + ".json"), Body(context.Request), new UTF8Encoding(false));
                 Reply(response, 200, new { ok = true });
             }
             else Reply(response, 404, new { ok = false, message = "Not found" });
