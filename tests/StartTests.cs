@@ -13,6 +13,19 @@ public class StartTests {
         return Directory.GetDirectories("/proc").Select(dir => { int pid; try { return int.TryParse(Path.GetFileName(dir), out pid) && File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(exe) ? pid : 0; } catch (Exception) { return 0; } }).Where(pid => pid != 0).ToArray();
     }
     [Fact]
+    public void ApplyUpdateWaitsForALauncherThatIsNotItsChildThenInstallsThePlan() {
+        using (var env = new Installation(false)) {
+            string target = Installation.Write(Path.Combine(env.BaseDir, "ZentaLix.exe"), "old"), source = Installation.Write(Path.Combine(env.Root, "staged", "ZentaLix.exe"), "new");
+            // The shell exits at once and leaves its sleep, which is no child of this process.
+            string parent;
+            using (Process shell = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 2 > /dev/null & echo $!\"") { UseShellExecute = false, RedirectStandardOutput = true })) parent = shell.StandardOutput.ReadLine();
+            string plan = Installation.Write(Path.Combine(env.Root, "staged", "update-plan.json"), "{\"Parent\":" + parent + ",\"Executable\":\"/bin/true\",\"Root\":\"" + env.BaseDir + "\",\"Files\":[{\"Source\":\"" + source + "\",\"Target\":\"" + target + "\"}]}");
+            Program.Main(new[] { "--apply-update", plan });
+            Assert.Equal("new", File.ReadAllText(target));
+            Assert.Equal("old", File.ReadAllText(target + ".launcher.bak"));
+        }
+    }
+    [Fact]
     public void UpdatesItsOwnExecutableThroughTheUpdaterAndStartsAgainKeepingItsId() {
         using (var env = new Installation()) {
             string built = Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location), "ZentaLix.exe"), exe = Path.Combine(env.BaseDir, "ZentaLix.exe"), ini = Path.Combine(env.BaseDir, "ZentaLix.ini");

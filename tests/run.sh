@@ -6,4 +6,4 @@ cd "$(dirname "$0")/.."
 dotnet build tests/ZentaLix.Tests.csproj -nologo -v q
 cc -O2 -o tests/bin/Debug/net48/Hero.exe stubs/hero.c
 export XDG_DATA_HOME=$(mktemp -d)
-xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/ZentaLix.Tests.dll -noappdomain
+xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/ZentaLix.Tests.dll -noappdomain "$@"
