@@ -75,19 +75,24 @@ public sealed class MainForm : Form {
         try {
             CrashSupport session = watch;
             IPAddress ip = IPAddress.Parse(cfg.Get("GAME_IP", "203.0.113.10")); int port = int.Parse(cfg.Get("GAME_PORT", "15300"), CultureInfo.InvariantCulture);
-            string[] connections = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Where(c => c.RemoteEndPoint.Address.Equals(ip) && c.RemoteEndPoint.Port == port).Select(c => c.State.ToString()).ToArray();
-            string states = connections.Length == 0 ? "None" : string.Join(",", connections);
             int[] pids = services.GameProcesses().Select(process => { int pid = process.Id; if (watched.ContainsKey(pid)) process.Dispose(); else watched[pid] = process; return pid; }).ToArray();
             if (pids.Length > 0) {
                 session.Observe(pids);
-                if (session.WindowReportDue(pids.Length)) await Task.Run(() => session.Report("hang_check", "", ip, port, pids.Length, states));
+                if (session.WindowReportDue(pids.Length)) await Task.Run(() => session.Report("hang_check", "", ip, port, pids.Length, States(ip, port)));
                 watchTimer.Start(); return;
             }
             string codes = string.Join(",", watched.Values.Select(ExitCode));
             foreach (Process process in watched.Values) process.Dispose();
             watched.Clear(); watch = null;
-            await Task.Run(() => session.Report("game_exit", codes, ip, port, 0, states));
+            await Task.Run(() => session.Report("game_exit", codes, ip, port, 0, States(ip, port)));
         } catch (Exception error) { message.Text = error.Message; }
+    }
+    /// <summary>
+    /// The TCP states of this machine's connections to the game's server, or "None".
+    /// </summary>
+    private static string States(IPAddress ip, int port) {
+        string[] connections = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Where(c => c.RemoteEndPoint.Address.Equals(ip) && c.RemoteEndPoint.Port == port).Select(c => c.State.ToString()).ToArray();
+        return connections.Length == 0 ? "None" : string.Join(",", connections);
     }
     private static string ExitCode(Process process) {
         try { return process.ExitCode.ToString(CultureInfo.InvariantCulture); } catch (InvalidOperationException) { return "unknown"; }

@@ -448,8 +448,9 @@ public sealed class Services : IDisposable {
         }
     }
     /// <summary>
-    /// The running launcher executable (the entry assembly, not the Mono runtime) is copied next to the plan, overwriting any earlier copy. The copy
-    /// does the work, so the original executable is free to be replaced.
+    /// The running launcher executable (the entry assembly, not the Mono runtime) is copied next
+    /// to the plan, overwriting any earlier copy. The copy does the work, so the original
+    /// executable is free to be replaced.
     /// </summary>
     public static void StartUpdater(string plan) {
         string updater = Path.Combine(Path.GetDirectoryName(plan), "ZentaLix.Updater.exe");
@@ -459,8 +460,8 @@ public sealed class Services : IDisposable {
     /// <summary>
     /// Waits up to 30 s for the launcher to exit, polling HasExited because WaitForExit does not
     /// work on a process that is not a child under Mono. ArgumentException means it is already
-    /// gone and is ignored, but a timeout throws. A locked file is retried 31 times with 30 pauses of 200 ms
-    /// (about 6 s) before the IOException escapes. Finally the launcher is restarted with BaseDir
+    /// gone and is ignored, but a timeout throws. A locked file is retried 31 times with 30 pauses
+    /// of 200 ms (about 6 s) before the IOException escapes. Finally the launcher is restarted with BaseDir
     /// as the working directory.
     /// </summary>
     public static void ApplyUpdate(string planFile) {

@@ -60,9 +60,9 @@ public sealed class StubServer : IDisposable {
         } catch (Exception error) { try { Reply(response, 500, new { ok = false, message = error.Message }); } catch (Exception) { } }
     }
     private static string Body(HttpListenerRequest request) { using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8)) return reader.ReadToEnd(); }
-    private void Reply(HttpListenerResponse response, int status, object value) {
-        byte[] data = Encoding.UTF8.GetBytes(json.Serialize(value));
-        response.StatusCode = status; response.ContentType = "application/json; charset=utf-8"; response.ContentLength64 = data.Length;
+    private void Reply(HttpListenerResponse response, int status, object value) { Send(response, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(json.Serialize(value))); }
+    private static void Send(HttpListenerResponse response, int status, string type, byte[] data) {
+        response.StatusCode = status; response.ContentType = type; response.ContentLength64 = data.Length;
         response.OutputStream.Write(data, 0, data.Length); response.Close();
     }
     /// <summary>
@@ -79,9 +79,7 @@ public sealed class StubServer : IDisposable {
     }
     private void SendFile(HttpListenerResponse response, string path) {
         if (path == null || !ServedPaths().Contains(path)) { Reply(response, 404, new { ok = false, message = "No such file" }); return; }
-        byte[] data = File.ReadAllBytes(Path.Combine(served, path));
-        response.StatusCode = 200; response.ContentType = "application/octet-stream"; response.ContentLength64 = data.Length;
-        response.OutputStream.Write(data, 0, data.Length); response.Close();
+        Send(response, 200, "application/octet-stream", File.ReadAllBytes(Path.Combine(served, path)));
     }
     private void Register(HttpListenerResponse response, string body) {
         var account = json.Deserialize<Dictionary<string, object>>(body);
