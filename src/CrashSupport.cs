@@ -85,10 +85,9 @@ namespace ZentaLix
   }
   try{b.AppendLine("TCP_FLOWS "+Limit(ReadTail(Path.Combine(localData,"JaldeDor","diagnostics",clientId+"-flows.jsonl"),8192),1200));}catch(Exception e){b.AppendLine("TCP_FLOWS "+e.GetType().Name);}
   // Only the 250 newest Application entries are examined, matched on the low 16 bits of the
-  // instance id. All 1000 entries come first, then all 1001 entries. The loop stops at the first
-  // entry older than two hours or after two Hero.exe matches. Entries whose message cannot be read
-  // are skipped.
-  try{using(EventLog log=new EventLog("Application")){int hits=0;EventLogEntry[] recent=log.Entries.Cast<EventLogEntry>().Reverse().Take(250).ToArray();foreach(EventLogEntry entry in recent.Where(e=>(e.InstanceId&0xffff)==1000).Concat(recent.Where(e=>(e.InstanceId&0xffff)==1001))){if(entry.TimeGenerated.ToUniversalTime()<DateTime.UtcNow.AddHours(-2))break;long id=entry.InstanceId&0xffff;if(id!=1000&&id!=1001)continue;string message;try{message=entry.Message??"";}catch{continue;}if(message.IndexOf("Hero.exe",StringComparison.OrdinalIgnoreCase)<0)continue;b.AppendLine("EVENT "+entry.TimeGenerated.ToUniversalTime().ToString("o")+" id="+id+" "+Limit(message,1000));if(++hits==2)break;}if(hits==0)b.AppendLine("EVENT no Hero.exe 1000/1001 record in last two hours");}}catch(Exception e){b.AppendLine("EVENT "+e.GetType().Name);}
+  // instance id. All 1000 entries come first, then all 1001 entries. Entries older than two hours
+  // and entries whose message cannot be read are skipped; the loop stops after two Hero.exe matches.
+  try{using(EventLog log=new EventLog("Application")){int hits=0;EventLogEntry[] recent=log.Entries.Cast<EventLogEntry>().Reverse().Take(250).ToArray();foreach(EventLogEntry entry in recent.Where(e=>(e.InstanceId&0xffff)==1000).Concat(recent.Where(e=>(e.InstanceId&0xffff)==1001))){if(entry.TimeGenerated.ToUniversalTime()<DateTime.UtcNow.AddHours(-2))continue;long id=entry.InstanceId&0xffff;if(id!=1000&&id!=1001)continue;string message;try{message=entry.Message??"";}catch{continue;}if(message.IndexOf("Hero.exe",StringComparison.OrdinalIgnoreCase)<0)continue;b.AppendLine("EVENT "+entry.TimeGenerated.ToUniversalTime().ToString("o")+" id="+id+" "+Limit(message,1000));if(++hits==2)break;}if(hits==0)b.AppendLine("EVENT no Hero.exe 1000/1001 record in last two hours");}}catch(Exception e){b.AppendLine("EVENT "+e.GetType().Name);}
   // Only the last 64 KiB is read, shared so the running game can keep writing. It is decoded with
   // code page 949. Matching lines are reduced to the newest 12 marker lines and the newest 6 asset
   // lines, both kept in file order.

@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -82,6 +83,11 @@ public class WindowTests {
                 Ui.WaitFor(() => Process.GetProcessesByName("Hero").Length == 0, 30, "the game to end");
                 System.Threading.Thread.Sleep(6000);
                 Assert.False(Directory.Exists(env.Reports) && Directory.GetFiles(env.Reports).Length > 0, "a report was posted for another installation");
+                // Mono's local event log keeps an entry a file: an old 1000 crash entry, then a recent 1001 hang entry.
+                string events = Path.Combine(env.Root, "events"), first = Path.Combine(events, "Application", "1.log");
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + events);
+                using (var log = new EventLog("Application", ".", "Hero")) { log.WriteEntry("Hero.exe crashed", EventLogEntryType.Error, 1000); log.WriteEntry("Hero.exe hung", EventLogEntryType.Error, 1001); }
+                File.WriteAllText(first, Regex.Replace(File.ReadAllText(first), @"TimeGenerated: \d+", "TimeGenerated: " + DateTime.Now.AddHours(-3).ToString("yyyyMMddHHmmssfff")));
                 File.Delete(run); File.WriteAllText(request, requestFor(env.Id));
                 Ui.Get(() => { form.start.PerformClick(); return 0; });
                 Ui.WaitFor(() => File.Exists(run) && File.ReadAllText(run).Contains("connected="), 30, "the game to start again");
@@ -94,7 +100,8 @@ public class WindowTests {
                 string text = string.Concat(samples.Select(sample => ((string)sample["crash_context"]).Substring(((string)sample["crash_context"]).IndexOf(' ', "JANGAN_SUPPORT ".Length) + 1)));
                 Assert.Contains("reason=game_exit", text);
                 Assert.Matches("MEMORY\n(.*\n)*.* pid=" + pid + " ", text);
-            } finally { Directory.SetCurrentDirectory(folder); Environment.SetEnvironmentVariable("HERO_SECONDS", null); }
+                Assert.Contains(" id=1001 Hero.exe hung", text); Assert.DoesNotContain("id=1000", text);
+            } finally { Directory.SetCurrentDirectory(folder); Environment.SetEnvironmentVariable("HERO_SECONDS", null); Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null); }
         }
     }
 }
