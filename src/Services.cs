@@ -26,7 +26,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using LauncherConfig = ZentaLix.LauncherConfig;
 
 namespace ZentaLix {
 public sealed class Services : IDisposable {
@@ -122,13 +121,13 @@ public sealed class Services : IDisposable {
     /// PatchVerificationCache stores.
     /// </summary>
     public static string Hash(string path) {
-        HashAlgorithm hashAlgorithm;
+        HashAlgorithm sha;
         // Prefers the CNG implementation and falls back to the default SHA256 provider where CNG
         // cannot be created.
-        try { hashAlgorithm = new SHA256Cng(); }
-        catch (PlatformNotSupportedException) { hashAlgorithm = SHA256.Create(); }
-        catch (CryptographicException) { hashAlgorithm = SHA256.Create(); }
-        using (HashAlgorithm sha = hashAlgorithm)
+        try { sha = new SHA256Cng(); }
+        catch (PlatformNotSupportedException) { sha = SHA256.Create(); }
+        catch (CryptographicException) { sha = SHA256.Create(); }
+        using (sha)
         using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan)) return BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "").ToLowerInvariant();
     }
     /// <summary>
