@@ -192,11 +192,11 @@ public sealed class Services : IDisposable {
                 token.ThrowIfCancellationRequested(); string target = Target(required); FileInfo info = new FileInfo(target);
                 bool matches = false;
                 if (info.Exists && info.Length == required.size) {
-                    string kind = Path.GetExtension(target);
+                    string extension = Path.GetExtension(target);
                     // Files with the extensions .tbl, .exe and .dll are always rehashed, even when
                     // the cache would vouch for them.
-                    bool executable = kind.Equals(".tbl", StringComparison.OrdinalIgnoreCase) || kind.Equals(".exe", StringComparison.OrdinalIgnoreCase) || kind.Equals(".dll", StringComparison.OrdinalIgnoreCase);
-                    matches = !fullVerification && !executable && verificationCache.Matches(target, info, required);
+                    bool alwaysHashed = extension.Equals(".tbl", StringComparison.OrdinalIgnoreCase) || extension.Equals(".exe", StringComparison.OrdinalIgnoreCase) || extension.Equals(".dll", StringComparison.OrdinalIgnoreCase);
+                    matches = !fullVerification && !alwaysHashed && verificationCache.Matches(target, info, required);
                     if (!matches) {
                         // The timestamps are taken before hashing and compared again after
                         // Refresh. A file rewritten while it was being hashed therefore counts as
