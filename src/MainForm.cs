@@ -74,7 +74,7 @@ public sealed class MainForm : Form {
         watchTimer.Stop();
         try {
             CrashSupport session = watch;
-            IPAddress ip = IPAddress.Parse(cfg.Get("GAME_IP", "203.0.113.10")); int port = int.Parse(cfg.Get("GAME_PORT", "15300"), CultureInfo.InvariantCulture);
+            IPAddress ip = IPAddress.Parse(cfg.Get("GAME_IP", LauncherConfig.ProductionGameIP)); int port = int.Parse(cfg.Get("GAME_PORT", "15300"), CultureInfo.InvariantCulture);
             int[] pids = services.GameProcesses().Select(process => { int pid = process.Id; if (watched.ContainsKey(pid)) process.Dispose(); else watched[pid] = process; return pid; }).ToArray();
             if (pids.Length > 0) {
                 session.Observe(pids);

@@ -365,7 +365,7 @@ public sealed class Services : IDisposable {
         EnsureNativeDirect3D();
         string exe = Path.Combine(cfg.ClientRoot, cfg.Get("GAME_EXE", "Hero.exe")); if (!File.Exists(exe)) throw new FileNotFoundException("Hero.exe bulunamadı.");
         // GAME_IP must be an IP literal, so host names are rejected here.
-        IPAddress ip; int port; if (!IPAddress.TryParse(cfg.Get("GAME_IP", "203.0.113.10"), out ip) || !int.TryParse(cfg.Get("GAME_PORT", "15300"), out port) || port < 1 || port > 65535) throw new InvalidDataException("Oyun bağlantı ayarı geçersiz.");
+        IPAddress ip; int port; if (!IPAddress.TryParse(cfg.Get("GAME_IP", LauncherConfig.ProductionGameIP), out ip) || !int.TryParse(cfg.Get("GAME_PORT", "15300"), out port) || port < 1 || port > 65535) throw new InvalidDataException("Oyun bağlantı ayarı geçersiz.");
         FixSystemMenuHotkey(Path.Combine(cfg.ClientRoot, "inithotkey.ini"));
         FixSystemMenuHotkey(Path.Combine(cfg.ClientRoot, "newHotkey.ini"));
         string userData = Path.Combine(cfg.ClientRoot, "userdata");
