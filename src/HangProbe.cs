@@ -37,7 +37,7 @@ public static class HangProbe{
     var threads=p.Threads.Cast<ProcessThread>().ToArray();
     // Takes the four threads with the most CPU time plus the window's thread; Distinct removes it
     // when it is already among the four. A thread whose details fail partway is skipped.
-    foreach(ProcessThread t in threads.OrderByDescending(t=>Cpu(t)).Take(4).Concat(threads.Where(t=>t.Id==(long)tid)).Distinct()){try{b.Append(" / THREAD tid="+t.Id+" cpu_ms="+Cpu(t)+" start="+StartModule(p,t)+" state="+t.ThreadState+(t.ThreadState==System.Diagnostics.ThreadState.Wait?" wait="+t.WaitReason:""));}catch{}}
+    foreach(ProcessThread t in threads.OrderByDescending(t=>Cpu(t)).Take(4).Concat(threads.Where(t=>t.Id==tid)).Distinct()){try{b.Append(" / THREAD tid="+t.Id+" cpu_ms="+Cpu(t)+" start="+StartModule(p,t)+" state="+t.ThreadState+(t.ThreadState==System.Diagnostics.ThreadState.Wait?" wait="+t.WaitReason:""));}catch{}}
     // Wait chains are gathered only for a hung window with a known owning thread.
     if(hung&&tid!=0)b.Append(" / "+WaitChain(tid));
    }
